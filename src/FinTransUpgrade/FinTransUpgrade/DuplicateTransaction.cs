@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using Amlib.Data;
-using Amlib.Logging;
 
 namespace FinTransUpgrade
 {
