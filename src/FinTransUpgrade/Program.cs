@@ -30,8 +30,9 @@ namespace FinTransUpgrade
                 FinTran finTran = new FinTran(args[0]);
                 if (finTran.HasBeenRun(false))
                 {
-                    Console.WriteLine("The FIN_TRANS upgrade has already been run");
-                    log.WriteToLog("The FIN_TRANS upgrade has already been run");
+                    string message = "The FIN_TRANS upgrade has already been run";
+                    Console.WriteLine(message);
+                    log.WriteToLog(message);
                 }
                 else
                 {
