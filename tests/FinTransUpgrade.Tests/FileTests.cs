@@ -52,6 +52,21 @@ namespace FinTransUpgrade.Tests
         }
 
         [Fact]
+        public void DuplicateTransaction_loads_null_columns_as_empty_and_zero()
+        {
+            DataTable table = new DataTable();
+            foreach (string column in new[] { "ID", "Type", "DateEntered", "Comments", "Item", "ChargeAmount", "PaidAmount" })
+                table.Columns.Add(column, typeof(object));
+            table.Rows.Add(7, "FINE", new DateTime(2026, 1, 2), DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
+
+            DuplicateTransaction transaction = new DuplicateTransaction();
+            Assert.True(transaction.LoadTransactionRow(table.Rows[0]));
+
+            Assert.Equal(new object[] { "", "", 0m, 0m },
+                new object[] { transaction.Comments, transaction.Item, transaction.ChargeAmount, transaction.PaidAmount });
+        }
+
+        [Fact]
         public void LogFile_writes_a_dated_log_with_its_counts()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

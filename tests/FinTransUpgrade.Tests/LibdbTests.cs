@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Amlib.Business;
 using Xunit;
 
 namespace FinTransUpgrade.Tests
@@ -63,6 +66,26 @@ namespace FinTransUpgrade.Tests
             finTran.CreateUniqueIndex("FIN_TRAN_NO_UX");
             Assert.False(finTran.GetIndexNameForFinTrans(out indexName));
             Assert.True(finTran.GetIndexName("FIN_TRAN_NO_UX"));
+        }
+
+        [Fact]
+        public void Save_gives_each_row_its_own_number_until_Commit_and_across_sessions()
+        {
+            Libdb.Insert(10);
+            FinancialTransactions first = new FinancialTransactions(false, Libdb.ConnectionString);
+            FinancialTransactions second = new FinancialTransactions(false, Libdb.ConnectionString);
+            first.AddNew();
+            first.Save();
+            first.AddNew();
+            first.Save();
+            second.AddNew();
+            Task saving = Task.Run(() => second.Save());
+            saving.Wait(1000);
+            first.Commit();
+            saving.Wait();
+            second.Commit();
+
+            Assert.Equal(new[] { "10", "11", "12", "13" }, Libdb.Rows(true).Select(row => row.Split('|')[0]));
         }
 
         [Fact]

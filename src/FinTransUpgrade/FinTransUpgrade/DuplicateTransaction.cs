@@ -122,10 +122,10 @@ namespace FinTransUpgrade
             this.id = (int)transactionRow["ID"];
             this.type = (string)transactionRow["Type"];
             this.dateEntered = (DateTime)transactionRow["DateEntered"];
-            this.comments = (string)transactionRow["Comments"];
-            this.item = (string)transactionRow["Item"];
-            this.chargeAmount = (decimal)transactionRow["ChargeAmount"];
-            this.paidAmount = (decimal)transactionRow["PaidAmount"];
+            this.comments = transactionRow["Comments"].ToString();
+            this.item = transactionRow["Item"].ToString();
+            this.chargeAmount = GetDecimalAmount(transactionRow, "ChargeAmount");
+            this.paidAmount = GetDecimalAmount(transactionRow, "PaidAmount");
 
             return true;
         }

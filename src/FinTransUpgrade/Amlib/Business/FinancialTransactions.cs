@@ -217,20 +217,27 @@ namespace Amlib.Business
 
         /// <summary>
         /// Inserts the current row under the next free FIN_TRAN_NO,
-        /// inside a transaction which Commit() commits
+        /// inside a transaction which Commit() commits; the table stays locked
+        /// until then, so that no other session takes the same number
         /// </summary>
         public void Save()
         {
+            string lockSql = "Lock Table FIN_TRANS In Exclusive Mode";
             string maxSql = "Select Max(FIN_TRAN_NO) From FIN_TRANS";
             StringBuilder insertSql = new StringBuilder();
             insertSql.AppendLine("Insert Into FIN_TRANS (" + string.Join(", ", columns) + ")");
 
             if (connectionString.Contains("CONNECT_DATA="))
             {
-                oracleConnection = new OracleConnection(connectionString);
-                oracleConnection.Open();
-                oracleTransaction = oracleConnection.BeginTransaction();
+                if (oracleTransaction == null)
+                {
+                    oracleConnection = new OracleConnection(connectionString);
+                    oracleConnection.Open();
+                    oracleTransaction = oracleConnection.BeginTransaction();
+                }
                 OracleCommand command = oracleConnection.CreateCommand();
+                command.CommandText = lockSql;
+                command.ExecuteNonQuery();
                 command.CommandText = maxSql;
                 Set("FIN_TRAN_NO", NextId(command.ExecuteScalar()));
 
@@ -242,11 +249,21 @@ namespace Amlib.Business
             }
             else
             {
-                oleDbConnection = new OleDbConnection(connectionString);
-                oleDbConnection.Open();
-                oleDbTransaction = oleDbConnection.BeginTransaction();
+                if (oleDbTransaction == null)
+                {
+                    oleDbConnection = new OleDbConnection(connectionString);
+                    oleDbConnection.Open();
+                    oleDbTransaction = oleDbConnection.BeginTransaction();
+                }
                 OleDbCommand command = oleDbConnection.CreateCommand();
                 command.Transaction = oleDbTransaction;
+                if (oleDbConnection.Provider.Equals("Sqloledb"))
+                    maxSql += " With (TabLockX, HoldLock)";
+                else
+                {
+                    command.CommandText = lockSql;
+                    command.ExecuteNonQuery();
+                }
                 command.CommandText = maxSql;
                 Set("FIN_TRAN_NO", NextId(command.ExecuteScalar()));
 
@@ -267,11 +284,13 @@ namespace Amlib.Business
             {
                 oracleTransaction.Commit();
                 oracleConnection.Close();
+                oracleTransaction = null;
             }
             else
             {
                 oleDbTransaction.Commit();
                 oleDbConnection.Close();
+                oleDbTransaction = null;
             }
         }
 
