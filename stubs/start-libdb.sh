@@ -11,7 +11,8 @@ if [ ! -s "$data/PG_VERSION" ]; then
     install -d -o postgres -g postgres "$data"
     as_postgres "$bin/initdb" -D "$data" -U postgres --auth-local=trust --auth-host=scram-sha-256 >/dev/null
 fi
-if ! as_postgres "$bin/pg_ctl" -D "$data" status >/dev/null; then
+if ! "$bin/pg_isready" -q -h /tmp -p 5432; then
+    rm -f "$data/postmaster.pid" /tmp/.s.PGSQL.5432.lock    # left behind by a server that was killed
     as_postgres "$bin/pg_ctl" -D "$data" -l "$data/server.log" -w -o "-c listen_addresses=127.0.0.1 -p 5432 -k /tmp" start >/dev/null
 fi
 
