@@ -130,7 +130,7 @@ namespace FinTransUpgrade
                         {
                             if (!reader.IsDBNull(0))
                                 if (connection.Provider.Equals("Sqloledb"))
-                                    duplicateNumbers.Add((int)reader.GetInt32(0));
+                                    duplicateNumbers.Add(reader.GetInt32(0));
                                 else
                                     duplicateNumbers.Add((int)reader.GetDecimal(0));
                         }
