@@ -171,9 +171,9 @@ namespace FinTransUpgrade
 			log.Close();
 		}
 		
-		public void WriteToLog(string Error) 
+		public void WriteToLog(string message) 
 		{
-			log.WriteLine(Error);
+			log.WriteLine(message);
 			log.Flush();
 		}
 		
